@@ -1,3 +1,5 @@
+using System;
+
 namespace Firebase.Cloud.Messaging
 {
     /// <summary>
@@ -25,6 +27,7 @@ namespace Firebase.Cloud.Messaging
 
         private void WriteToLog(string logText)
         {
+            Console.WriteLine(DateTime.Now.ToString(TimeStampFormat) + " " + logText);
         }
     }
 }

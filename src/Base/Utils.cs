@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Google.Protobuf;
 using McsProto;
+using Extension = McsProto.Extension;
 
 namespace Firebase.Cloud.Messaging.Base
 {

@@ -1,10 +1,11 @@
+using Firebase.Cloud.Messaging.Url;
 using System;
 
 namespace Firebase.Cloud.Messaging.Engine
 {
     /// <summary>
-    /// Returns fixed defaults only. The checkin and registration URLs are constants, not values
-    /// read from stored settings.
+    /// Returns fixed defaults, except that an environment variable of the same name replaces each
+    /// of these when set: GCM_CHECKIN_URL, GCM_REGISTRATION_URL, GCM_MCS_HOSTNAME, GCM_MCS_PORT.
     /// </summary>
     public class GServicesSettings
     {
@@ -21,11 +22,17 @@ namespace Firebase.Cloud.Messaging.Engine
         }
         public string GetCheckinUrl()
         {
-            return DefaultCheckinURL;
+            return Environment.GetEnvironmentVariable("GCM_CHECKIN_URL") ?? DefaultCheckinURL;
         }
         public string GetRegistrationUrl()
         {
-            return DefaultRegistrationURL;
+            return Environment.GetEnvironmentVariable("GCM_REGISTRATION_URL") ?? DefaultRegistrationURL;
+        }
+        public GUrl GetMCSMainEndpoint()
+        {
+            string port = Environment.GetEnvironmentVariable("GCM_MCS_PORT");
+            return new GUrl(Environment.GetEnvironmentVariable("GCM_MCS_HOSTNAME") ?? DefaultMCSHostname,
+                            port == null ? DefaultMCSMainSecurePort : int.Parse(port));
         }
     }
 }
