@@ -140,6 +140,7 @@ namespace Firebase.Cloud.Messaging.Stubs
                 {
                     Log($"dropping the connection of device {device.AndroidId}");
                     device.Session.Close();
+                    device.Session = null;
                 }
             }
         }
@@ -218,8 +219,15 @@ namespace Firebase.Cloud.Messaging.Stubs
 
         private void Send(McsSession session, QueuedMessage queued)
         {
-            queued.StreamId = session.Write(queued.Message);
-            Log($"sent message {queued.Message.PersistentId} to device {session.Device.AndroidId} as stream id {queued.StreamId}");
+            try
+            {
+                queued.StreamId = session.Write(queued.Message);
+                Log($"sent message {queued.Message.PersistentId} to device {session.Device.AndroidId} as stream id {queued.StreamId}");
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+            {
+                Log($"message {queued.Message.PersistentId} stays queued: the connection is closed");
+            }
         }
 
         private void AcceptMcs()

@@ -371,9 +371,9 @@ namespace Firebase.Cloud.Messaging.Engine
 
             if (notReadYet)
             {
-                // Position records how many size bytes were consumed, so the next attempt waits
+                // Every buffered byte belongs to the unfinished size, so the next attempt waits
                 // for at least one more byte.
-                this.sizePacketSoFar = codedInputStream.Position;
+                this.sizePacketSoFar = this.data.Count;
                 state = ProcessingState.MCS_SIZE;
                 WaitForData();
                 return;
