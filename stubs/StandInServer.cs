@@ -45,7 +45,6 @@ namespace Firebase.Cloud.Messaging.Stubs
     {
         public Device Device;
         public string App;
-        public string Subtype;
         public string Sender;
     }
 
@@ -364,7 +363,7 @@ namespace Firebase.Cloud.Messaging.Stubs
             }
 
             string token = this.NewToken();
-            this.GcmTokens[token] = new GcmBinding { Device = device, App = Field(form, "app"), Subtype = Field(form, "X-subtype"), Sender = form["sender"] };
+            this.GcmTokens[token] = new GcmBinding { Device = device, App = Field(form, "app"), Sender = form["sender"] };
             Log($"register3: GCM token {token} for device {androidId}, sender {form["sender"]}");
             return "token=" + token;
         }

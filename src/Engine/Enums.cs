@@ -12,7 +12,6 @@ namespace Firebase.Cloud.Messaging.Engine
 
     public enum MessageSendStatus
     {
-        SUCCESS,
         QUEUED,
         SENT,
         TTL_EXCEEDED,
