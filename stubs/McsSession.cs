@@ -49,9 +49,10 @@ namespace Firebase.Cloud.Messaging.Stubs
                     }
                 }
             }
-            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException || e.InnerException is IOException)
             {
-                // The connection was closed by either side.
+                // The connection was closed or reset by either side. Mono wraps the IOException of a
+                // blocking SslStream read or write in an AggregateException.
             }
             finally
             {

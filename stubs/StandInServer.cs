@@ -223,7 +223,7 @@ namespace Firebase.Cloud.Messaging.Stubs
                 queued.StreamId = session.Write(queued.Message);
                 Log($"sent message {queued.Message.PersistentId} to device {session.Device.AndroidId} as stream id {queued.StreamId}");
             }
-            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e.InnerException is IOException)
             {
                 Log($"message {queued.Message.PersistentId} stays queued: the connection is closed");
             }
