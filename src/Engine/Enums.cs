@@ -54,16 +54,12 @@ namespace Firebase.Cloud.Messaging.Engine
 
     public enum ReceivedMessageType
     {
-        DATA_MESSAGE,
-        DELETED_MESSAGES,
     }
 
     public static class RegistrationRequest
     {
         public enum Status
         {
-            SUCCESS,
-            UNKNOWN_ERROR,
         }
     }
 
@@ -71,8 +67,6 @@ namespace Firebase.Cloud.Messaging.Engine
     {
         public enum Status
         {
-            SUCCESS,
-            UNKNOWN_ERROR,
         }
     }
 }
