@@ -50,6 +50,12 @@ namespace Firebase.Cloud.Messaging.Tests
         }
 
         [Fact]
+        public void DefaultCheckinIntervalIsTwoDays()
+        {
+            Assert.Equal(TimeSpan.FromDays(2), new GServicesSettings().GetCheckinInterval());
+        }
+
+        [Fact]
         public async Task SequencedTaskRunnerKeepsOrderAndDoesNotWaitForAnAwaitingItem()
         {
             var runner = new SequencedTaskRunner();

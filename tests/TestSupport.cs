@@ -84,7 +84,7 @@ namespace Firebase.Cloud.Messaging.Tests
         }
 
         /// <summary>
-        /// A data message stanza sent at the given time, in the seconds that MCSClient uses.
+        /// A data message stanza sent at the given time, in seconds since the Unix epoch.
         /// </summary>
         public static DataMessageStanza DataMessage(string id, int ttl, TimeSpan age) => new DataMessageStanza
         {
@@ -92,7 +92,7 @@ namespace Firebase.Cloud.Messaging.Tests
             From = "sender",
             Category = "app",
             Ttl = ttl,
-            Sent = (DateTime.UtcNow - age).Ticks / TimeSpan.TicksPerSecond,
+            Sent = (DateTimeOffset.UtcNow - age).ToUnixTimeSeconds(),
         };
     }
 }

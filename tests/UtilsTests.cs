@@ -9,7 +9,7 @@ namespace Firebase.Cloud.Messaging.Tests
 {
     public class UtilsTests
     {
-        static long NowSeconds => DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond;
+        static long NowSeconds => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
         [Fact]
         public void TtlRules()
@@ -55,6 +55,15 @@ namespace Firebase.Cloud.Messaging.Tests
             IqStanza ack = MessageUtils.BuildStreamAck();
             Assert.Equal(IqStanza.Types.IqType.Set, ack.Type);
             Assert.Equal(13, ack.Extension.Id);
+        }
+
+        [Fact]
+        public void UInt64WriteThenReadRoundTrip()
+        {
+            var bytes = new byte[4];
+            ByteArray.WriteUInt64(bytes, 258, 1, 2);
+            Assert.Equal(new byte[] { 0, 1, 2, 0 }, bytes);
+            Assert.Equal(258UL, ByteArray.ReadUInt64(bytes, 1, 2));
         }
 
         [Fact]

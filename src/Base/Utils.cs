@@ -195,15 +195,14 @@ namespace Firebase.Cloud.Messaging.Base
             if (protobuf is DataMessageStanza dataMessageStanza)
             {
                 var ttl = dataMessageStanza.GetTTL();
-                // Sent is used as whole seconds. (sent + ttl) is converted to ticks and compared
-                // with UtcNow.Ticks, which count from year 1 and not from the Unix epoch.
+                // Sent is in whole seconds since the Unix epoch.
                 var sent = (long)dataMessageStanza.Sent;
                 // A TTL of 0 skips the expiry check entirely, so the message never expires.
                 if (ttl > 0)
                 {
-                    // Worked example: sent = 1000 and ttl = 60 expire once UtcNow.Ticks exceeds
-                    // 1060 * 10,000,000 = 10,600,000,000 ticks.
-                    return DateTime.UtcNow.Ticks > ((sent + ttl) * TimeSpan.TicksPerSecond);
+                    // Worked example: sent = 1000 and ttl = 60 expire once the Unix time exceeds
+                    // 1060 seconds.
+                    return DateTimeOffset.UtcNow.ToUnixTimeSeconds() > (sent + ttl);
                 }
             }
 

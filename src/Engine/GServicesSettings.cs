@@ -18,7 +18,7 @@ namespace Firebase.Cloud.Messaging.Engine
         private const int DefaultMCSMainSecurePort = 5228;
         public TimeSpan GetCheckinInterval()
         {
-            return TimeSpan.FromMilliseconds(DefaultCheckinInterval);
+            return TimeSpan.FromSeconds(DefaultCheckinInterval);
         }
         public string GetCheckinUrl()
         {

@@ -60,6 +60,7 @@ namespace Firebase.Cloud.Messaging.Engine {
 		private int lastServerToDeviceStreamIdReceived;
 		private int streamIdOut;
 		private int streamIdIn;
+		private long lastPersistentId;
 		private State state;
 
 		private ErrorCallback errorCallback;
@@ -499,8 +500,9 @@ namespace Firebase.Cloud.Messaging.Engine {
 
 		private string GetNextPersistentId() {
 			// Tick counts are decimal digits only, so Initialize can parse them back as ulong and
-			// sort by them.
-			return DateTime.UtcNow.Ticks.ToString();
+			// sort by them. Each id is above the last, so two taken within one clock step differ.
+			this.lastPersistentId = Math.Max(DateTime.UtcNow.Ticks, this.lastPersistentId + 1);
+			return this.lastPersistentId.ToString();
 		}
 
 		private bool BuildPersistentIdListFromProto(ByteString bytes, out List<string> idList) {
@@ -642,8 +644,8 @@ namespace Firebase.Cloud.Messaging.Engine {
 			// connection.
 			DataMessageStanza heartbeatAckMessage = new DataMessageStanza(new DataMessageStanza());
 			heartbeatAckMessage.From = MCSClient.GCMFromField;
-			// The sent field is in seconds.
-			heartbeatAckMessage.Sent = DateTime.UtcNow.Ticks/10000000;
+			// The sent field is in seconds since the Unix epoch.
+			heartbeatAckMessage.Sent = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 			heartbeatAckMessage.Ttl = 0;
 
 			bool sendIdleNotication = false;
@@ -705,13 +707,13 @@ namespace Firebase.Cloud.Messaging.Engine {
 			this.log.Info("Sending packet of type " + packetInfo.Protobuf.GetType().Name);
 
 			if (packetInfo.Tag == MCSProtoTag.DataMessageStanzaTag) {
-				DataMessageStanza dataMessage = new DataMessageStanza((DataMessageStanza)packetInfo.Protobuf);
+				DataMessageStanza dataMessage = (DataMessageStanza)packetInfo.Protobuf;
 				long sent = dataMessage.Sent;
 
 				Check.Greater(sent, 0);
 
 				// Example: if Sent is 100 seconds and now is 103 seconds, Queued becomes 3.
-				int timeInQueue = (int)((DateTime.UtcNow.Ticks / 10000000) - sent);
+				int timeInQueue = (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - sent);
 
 				this.log.Info(string.Format("Message was queued for {0} seconds.", timeInQueue));
 

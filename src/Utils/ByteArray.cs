@@ -19,10 +19,15 @@ namespace Firebase.Cloud.Messaging.Utils
             return BitConverter.ToUInt64(tempBytes, 0);
         }
 
+        /// <summary>
+        /// Writes the low length bytes of value big-endian, the form that ReadUInt64 reads.
+        /// </summary>
         public static void WriteUInt64(byte[] source, ulong value, int startIndex, int length)
         {
             byte[] tempBytes = BitConverter.GetBytes(value);
-            Buffer.BlockCopy(source, startIndex, tempBytes, 0, length);
+            if (BitConverter.IsLittleEndian)
+                Array.Reverse(tempBytes);
+            Buffer.BlockCopy(tempBytes, 8 - length, source, startIndex, length);
         }
 
         /// <summary>
