@@ -157,17 +157,17 @@ namespace Firebase.Cloud.Messaging.Gcm
                                 throw new InvalidOperationException("Cannot register to GCM");
                             }
                         }
-                        catch (Exception e)
+                        catch (Exception e) when (!(e is OperationCanceledException && cancellationToken.IsCancellationRequested))
                         {
-                            // Every failure is retried until the limit, including an error reply
-                            // or cancellation. After that, the last exception is wrapped as the
-                            // inner exception.
+                            // Every failure but the caller's cancellation is retried until the
+                            // limit, including an error reply. After that, the last exception is
+                            // wrapped as the inner exception.
                             if (numRetries >= maxNumRetries)
                             {
                                 throw new InvalidOperationException("Cannot register to GCM", e);
                             }
                             else
-                                await Task.Delay(1000); //wait 1 sec and try again
+                                await Task.Delay(1000, cancellationToken); //wait 1 sec and try again
                         }
                     }
 
