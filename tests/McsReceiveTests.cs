@@ -117,7 +117,7 @@ namespace Firebase.Cloud.Messaging.Tests
         void Start(LoadResult load, FirebaseRegistration registration, INetworkConnectionTracker tracker, ulong? securityToken = null)
         {
             this.client = new MCSClient(this.runner, new GCMStatsRecorder(), this.recorder, (build, sent) => this.connection =
-                new GcmConnection(new GServicesSettings().GetMCSMainEndpoint(), this.runner, tracker, new BackoffPolicy(), build, sent, this.recorder), this.recorder);
+                new GcmConnection(new GServicesSettings().GetMCSMainEndpoint(), this.runner, tracker, new BackoffPolicy(500, 10000), build, sent, this.recorder), this.recorder);
             this.client.Initialize(this.recorder.OnError, this.recorder.OnMessage, this.recorder.OnSent, load);
             this.client.Login(registration.AndroidId, securityToken ?? registration.SecurityToken);
         }

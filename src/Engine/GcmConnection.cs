@@ -4,6 +4,7 @@ using Firebase.Cloud.Messaging.Network;
 using Firebase.Cloud.Messaging.Url;
 using Google.Protobuf;
 using System;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -28,6 +29,7 @@ namespace Firebase.Cloud.Messaging.Engine
         private CancellationTokenSource cts;
         private bool disposed;
         private Task connectTask;
+        private ulong retryAttempt;
         private bool connected;
         private bool waitingForNetworkOnline;
         private bool connecting;
@@ -194,6 +196,7 @@ namespace Firebase.Cloud.Messaging.Engine
             if (!connected)
             {
                 connected = true;
+                retryAttempt = 1;
                 OnConnected();
             }
         }
@@ -222,10 +225,10 @@ namespace Firebase.Cloud.Messaging.Engine
             {
                 if (disposed)
                     return;
-                // The attempt number starts at 1 and only grows after a failed attempt whose delay
-                // ran to the end; it never resets inside this loop. If ConnectAsync returns
-                // without an exception, the loop reconnects at once with no delay.
-                ulong retryAttempt = 1;
+                // The attempt number starts at 1, goes back to 1 on each completed handshake, and
+                // grows after a failed attempt whose delay ran to the end. ConnectAsync only ends
+                // with an exception, so every reconnect waits for the back-off delay.
+                retryAttempt = 1;
                 while (!token.IsCancellationRequested && !disposed)
                 {
                     try
@@ -272,6 +275,9 @@ namespace Firebase.Cloud.Messaging.Engine
                 // attempt open until reading stops.
                 await Login(token);
                 await connectionHandler.ReceiveAsync(token);
+                // ReceiveAsync returns when the server closes the stream, which counts as a failure.
+                token.ThrowIfCancellationRequested();
+                throw new IOException("The server closed the connection.");
             }
             catch (Exception)
             {
