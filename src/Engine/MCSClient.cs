@@ -42,7 +42,7 @@ namespace Firebase.Cloud.Messaging.Engine {
 		private readonly HeartbeatManager heartbeatManager;
 		private readonly IConnection connection;
 		private readonly SortedDictionary<string, int> customHeartbeatIntervals;
-		private readonly List<string> restoredUnackedsServerIds;
+		private readonly List<string> restoredUnackedServerIds;
 
 		private readonly HashSet<string> persistentIds;
 		private readonly SortedDictionary<int, List<string>> ackedServerIds;
@@ -81,7 +81,7 @@ namespace Firebase.Cloud.Messaging.Engine {
 			this.toResend = new LinkedList<ReliablePacketInfo>();
 			this.collapseKeyMap = new SortedDictionary<CollapseKey, ReliablePacketInfo>(new CollapseKeyComparer());
 			this.customHeartbeatIntervals = new SortedDictionary<string, int>();
-			this.restoredUnackedsServerIds = new List<string>();
+			this.restoredUnackedServerIds = new List<string>();
 
 			this.connection = connectionFactory(this.ResetStateAndBuildLoginRequest, this.MaybeSendMessage);
 			this.connection.MessageReceived += this.ConnectionHandlerMessageReceived;
@@ -133,7 +133,7 @@ namespace Firebase.Cloud.Messaging.Engine {
 			log.Info(loadEventMessage);
 
 			// Store acked msgs received in and idle RMQ stream for reporting back when the connection is established.
-			restoredUnackedsServerIds.AddRange(loadResult.IncomingMessages);
+			restoredUnackedServerIds.AddRange(loadResult.IncomingMessages);
 
 			// Persistent ids are tick counts, so ordering them numerically restores the order in
 			// which the messages were first queued.
@@ -170,9 +170,9 @@ namespace Firebase.Cloud.Messaging.Engine {
 
 				this.toSend.AddLast(outgoingMessage);
 
-				DataMessageStanza dataMessge = outgoingMessage.Protobuf as DataMessageStanza;
-				if (dataMessge != null) {
-					CollapseKey collapseKey = new CollapseKey(dataMessge);
+				DataMessageStanza dataMessage = outgoingMessage.Protobuf as DataMessageStanza;
+				if (dataMessage != null) {
+					CollapseKey collapseKey = new CollapseKey(dataMessage);
 					if (collapseKey.IsValid()) {
 						this.collapseKeyMap[collapseKey] = outgoingMessage;
 					}
@@ -202,7 +202,7 @@ namespace Firebase.Cloud.Messaging.Engine {
 			}
 
 			// Restored incoming acks can only exist alongside a known device id.
-			Check.IsTrue(this.androidId != 0 || this.restoredUnackedsServerIds.Count == 0);
+			Check.IsTrue(this.androidId != 0 || this.restoredUnackedServerIds.Count == 0);
 			state = State.Connecting;
 			this.connection.Connect();
 		}
@@ -297,8 +297,8 @@ namespace Firebase.Cloud.Messaging.Engine {
 							 string.Format("and last stream id received {0}", lastStreamIdReceived);
 			this.log.Info(message);
 
-// Ack the message
-                        if ((this.unackedServerIds.Count > 0 && this.unackedServerIds.Count % UnackedMessageBeforeStreamAck == 0) || Utils.IsImmediateAckRequested(protobuf)) {
+			// Ack the message
+			if ((this.unackedServerIds.Count > 0 && this.unackedServerIds.Count % UnackedMessageBeforeStreamAck == 0) || Utils.IsImmediateAckRequested(protobuf)) {
 				this.SendMessage(new MCSMessage(MCSProtoTag.IqStanzaTag, Utils.BuildStreamAck()));
 			}
 
@@ -399,10 +399,9 @@ namespace Firebase.Cloud.Messaging.Engine {
 				Check.GreaterOrEqual(this.streamIdIn, 1);
 
 				if (dataMessage.Category == MCSClient.MCSCategory) {
-					this.HandleMCSDataMesssage(dataMessage);
+					this.HandleMCSDataMessage(dataMessage);
 				} else {
-					var temp = new MCSMessage(type.Value, protobuf);
-					this.taskRunner.Post(() => this.messageReceivedCallback(temp));
+					this.taskRunner.Post(() => this.messageReceivedCallback(new MCSMessage(type.Value, protobuf)));
 				}
 
 				return;
@@ -449,7 +448,7 @@ namespace Firebase.Cloud.Messaging.Engine {
 
 			// The protobuf is cloned, so later persistent-id and stream-id edits do not touch the
 			// caller's message.
-			ReliablePacketInfo packetInfo = new ReliablePacketInfo(message.Tag, message.CloneProtobuf()); ;
+			ReliablePacketInfo packetInfo = new ReliablePacketInfo(message.Tag, message.CloneProtobuf());
 
 			// Only messages with a positive TTL are persisted with a persistent id and can be
 			// resent. Zero-TTL messages are sent only if the endpoint is reachable right now.
@@ -639,30 +638,30 @@ namespace Firebase.Cloud.Messaging.Engine {
 			this.gcmStore.RemoveIncomingMessages(idsToConfirm, this.OnGCMUpdateFinished);
 		}
 
-		private void HandleMCSDataMesssage(DataMessageStanza dataMessage) {
+		private void HandleMCSDataMessage(DataMessageStanza dataMessage) {
 			// The reply carries a zero TTL, so it is never persisted and is dropped if there is no
 			// connection.
-			DataMessageStanza heartbeatAckMessage = new DataMessageStanza(new DataMessageStanza());
-			heartbeatAckMessage.From = MCSClient.GCMFromField;
+			DataMessageStanza response = new DataMessageStanza();
+			response.From = MCSClient.GCMFromField;
 			// The sent field is in seconds since the Unix epoch.
-			heartbeatAckMessage.Sent = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-			heartbeatAckMessage.Ttl = 0;
+			response.Sent = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+			response.Ttl = 0;
 
-			bool sendIdleNotication = false;
+			bool sendIdleNotification = false;
 			foreach (var appData in dataMessage.AppData) {
 				if (appData.Key == MCSClient.IdleNotification) {
-					sendIdleNotication = true;
+					sendIdleNotification = true;
 
 					var newApp = new AppData();
 					newApp.Key = IdleNotification;
 					newApp.Value = "false";
-					heartbeatAckMessage.AppData.Add(newApp);
-					heartbeatAckMessage.Category = MCSClient.MCSCategory;
+					response.AppData.Add(newApp);
+					response.Category = MCSClient.MCSCategory;
 				}
 			}
 
-			if (sendIdleNotication) {
-				this.SendMessage(new MCSMessage(MCSProtoTag.DataMessageStanzaTag, heartbeatAckMessage));
+			if (sendIdleNotification) {
+				this.SendMessage(new MCSMessage(MCSProtoTag.DataMessageStanzaTag, response));
 			}
 		}
 
@@ -788,17 +787,17 @@ namespace Firebase.Cloud.Messaging.Engine {
 			this.heartbeatManager.Stop();
 
 			foreach (var pair in this.unackedServerIds) {
-				this.restoredUnackedsServerIds.Add(pair.Value);
+				this.restoredUnackedServerIds.Add(pair.Value);
 			}
 
 			this.unackedServerIds.Clear();
 			foreach (var pair in this.ackedServerIds) {
-				this.restoredUnackedsServerIds.AddRange(pair.Value);
+				this.restoredUnackedServerIds.AddRange(pair.Value);
 			}
 
 			this.ackedServerIds.Clear();
 
-			LoginRequest request = this.BuildLoginRequest(this.restoredUnackedsServerIds);
+			LoginRequest request = this.BuildLoginRequest(this.restoredUnackedServerIds);
 
 			if (this.heartbeatManager.HasClientHeartbeatInterval()) {
 				int heartbeatIntervalMs = this.heartbeatManager.GetClientHeartbeatIntervalMs();
@@ -812,8 +811,8 @@ namespace Firebase.Cloud.Messaging.Engine {
 
 			// These ids were just sent in the login request, which is stream 1. They are removed
 			// from the store when the server acknowledges stream 1.
-			this.ackedServerIds[this.streamIdOut] = new List<string>(restoredUnackedsServerIds);
-			this.restoredUnackedsServerIds.Clear();
+			this.ackedServerIds[this.streamIdOut] = new List<string>(restoredUnackedServerIds);
+			this.restoredUnackedServerIds.Clear();
 
 			// Unacked sent messages go back in front of the unsent ones, keeping the original
 			// order, so they are filtered and retried after login.
