@@ -3,6 +3,7 @@ using System.Linq;
 using Google.Protobuf;
 using McsProto;
 using Extension = McsProto.Extension;
+using Firebase.Cloud.Messaging.Engine;
 
 namespace Firebase.Cloud.Messaging.Base
 {
@@ -231,7 +232,7 @@ namespace Firebase.Cloud.Messaging.Base
             Id = string.Empty,
             Extension = new Extension()
             {
-                Id = 13,
+                Id = (int)ServerExtensionTags.STREAM_ACK,
                 Data = ByteString.Empty,
             },
         };

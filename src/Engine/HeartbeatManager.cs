@@ -19,7 +19,7 @@ namespace Firebase.Cloud.Messaging.Engine
         private const int WifiHeartbeatDefaultMs = 900000;
         // 60 seconds interval to wait for an ack from MCS.
         private const int HeartbeatAckDefaultMs = 60000;
-        // The client cannot request a heartbeat intervalqd within 30 seconds.
+        // The client cannot request a heartbeat interval within 30 seconds.
         private const int MinClientHeartbeatIntervalMs = 30000;
         // Hibernation/Sleep notification is not sent. The client needs to compare time.
         private const int MinSuspendTimeMs = 10000;
@@ -29,7 +29,7 @@ namespace Firebase.Cloud.Messaging.Engine
         
         // Interval requested by the client. The only acceptable values are: 0 or
         // any values between MinClientHeartbeatIntervalMs and
-        // DefaultWifiHeartbeatMs.
+        // WifiHeartbeatDefaultMs.
         private int clientIntervalMs;
         private SendHeartbeat sendHeartbeatCallback;
         private ReconnectCallback triggerReconnectCallback;
@@ -271,26 +271,26 @@ namespace Firebase.Cloud.Messaging.Engine
         private void OnSuspend()
         {
             // Captured on the event thread, so queue delay on the runner does not shift the time.
-            DateTime temp = DateTime.UtcNow;
+            DateTime suspendedAt = DateTime.UtcNow;
             taskRunner.Post(() =>
             {
                 if (!started)
                 {
                     return;     // Heartbeat was interrupted.
                 }
-                suspendTime = temp;
+                suspendTime = suspendedAt;
             });
         }
 
         private void OnResume()
         {
-            DateTime temp = DateTime.UtcNow;
+            DateTime resumedAt = DateTime.UtcNow;
             taskRunner.Post(() =>
             {
                 // A sleep longer than 10 s forces an immediate heartbeat, or a reconnect if an ack
                 // was pending. If no suspend was recorded, suspendTime is DateTime.MinValue, so
                 // the gap is huge and resume always triggers.
-                if (started && (temp - suspendTime) > TimeSpan.FromMilliseconds(MinSuspendTimeMs) &&
+                if (started && (resumedAt - suspendTime) > TimeSpan.FromMilliseconds(MinSuspendTimeMs) &&
                     sendHeartbeatCallback != null)
                 {
                     OnHeartbeatTriggered();

@@ -84,8 +84,8 @@ namespace Firebase.Cloud.Messaging.Gcm
                         // The body is parsed without checking the status code, so a non-protobuf
                         // error body makes ParseFrom throw.
                         byte[] responseBytes = await response.Content.ReadAsByteArrayAsync();
-                        CheckinProto.AndroidCheckinResponse protoMessage = CheckinProto.AndroidCheckinResponse.Parser.ParseFrom(responseBytes);
-                        return new CheckinData(protoMessage.AndroidId, protoMessage.SecurityToken);
+                        CheckinProto.AndroidCheckinResponse checkinResponse = CheckinProto.AndroidCheckinResponse.Parser.ParseFrom(responseBytes);
+                        return new CheckinData(checkinResponse.AndroidId, checkinResponse.SecurityToken);
                     }
                 }
             }

@@ -32,9 +32,9 @@ namespace Firebase.Cloud.Messaging.Register
             GServicesSettings settings = new GServicesSettings();
 
             string checkinUrl = settings.GetCheckinUrl();
-            string checkinRegFull = settings.GetRegistrationUrl();
+            string checkinRegUrl = settings.GetRegistrationUrl();
 
-            GcmRegister gcmRegister = new GcmRegister(checkinUrl, checkinRegFull);
+            GcmRegister gcmRegister = new GcmRegister(checkinUrl, checkinRegUrl);
             FcmApis fcm = new FcmApis();
 
             GcmRegistration gcmRegistration = await gcmRegister.Register(Server.Base64Key, cancellationToken);
